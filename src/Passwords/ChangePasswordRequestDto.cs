@@ -1,0 +1,3 @@
+namespace Galvaza.Shared.Passwords;
+
+public record ChangePasswordRequestDto(string CurrentPassword, string NewPassword);
