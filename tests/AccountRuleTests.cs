@@ -1,4 +1,5 @@
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -61,21 +62,29 @@ public class AccountRuleTests
     }
 
     [Fact]
-    public async Task ResetToken_RefusedWhenTamperedOrForAnotherIdentifier()
+    public async Task ResetToken_RefusedWhenTamperedExpiredOrForAnotherIdentifier()
     {
         using var host = new ExampleHost();
         await AddUserAsync(host, "alice");
         await AddUserAsync(host, "bob");
+        await AddUserAsync(host, "carol", isActive: false);
         using var scope = host.Services.CreateScope();
         var identity = scope.ServiceProvider.GetRequiredService<IIdentityService>();
         Assert.Null(await identity.GeneratePasswordResetTokenAsync("nobody"));
+        Assert.Null(await identity.GeneratePasswordResetTokenAsync("carol"));
         string token = (await identity.GeneratePasswordResetTokenAsync("alice"))!;
 
         var parts = Encoding.UTF8.GetString(Convert.FromBase64String(token)).Split(':');
         parts[2] = (long.Parse(parts[2]) + 1).ToString();
         string tampered = Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join(':', parts)));
 
+        // Signed with the pepper as the library signs, but issued 25 hours ago.
+        string content = $"{parts[0]}:{parts[1]}:{DateTime.UtcNow.AddHours(-25).Ticks}";
+        byte[] signature = HMACSHA256.HashData(Encoding.UTF8.GetBytes(host.Services.GetRequiredService<GalvazaIdentityOptions>().Pepper), Encoding.UTF8.GetBytes(content));
+        string expired = Convert.ToBase64String(Encoding.UTF8.GetBytes(content + ":" + Convert.ToHexString(signature)));
+
         Assert.False(await identity.ResetPasswordAsync("alice", tampered, "R3set!pass"));
+        Assert.False(await identity.ResetPasswordAsync("alice", expired, "R3set!pass"));
         Assert.False(await identity.ResetPasswordAsync("bob", token, "R3set!pass"));
         Assert.True(await identity.ResetPasswordAsync("alice", token, "R3set!pass"));
     }

@@ -22,7 +22,7 @@ public class HttpJobTests
     [Fact]
     public async Task Register_ByIdentifierOrEmail_RefusesDuplicateAndWeakPassword()
     {
-        using var host = new ExampleHost();
+        using var host = new ExampleHost(("GALVAZA_IDENTITY_ENCRYPTION_KEY", "key"));
 
         var alice = await JsonAsync(await host.PostAsync("/auth/register", new { identifier = "alice", password = Password }));
         Assert.False(string.IsNullOrEmpty(alice.GetProperty("token").GetString()));
@@ -38,8 +38,9 @@ public class HttpJobTests
 
         var user = await host.WithScopeAsync(sp => sp.GetRequiredService<IIdentityService>().GetUserByIdAsync(bob.GetProperty("userId").GetGuid()));
         Assert.NotNull(user);
-        Assert.Equal(host.Services.GetRequiredService<IIdentifierHasher>().HashIdentifier("bob@example.com"), user.IdentifierHash);
-        Assert.Null(user.EncryptedIdentifier);
+        var identifierHasher = host.Services.GetRequiredService<IIdentifierHasher>();
+        Assert.Equal(identifierHasher.HashIdentifier("bob@example.com"), user.IdentifierHash);
+        Assert.Equal("bob@example.com", identifierHasher.DecryptIdentifier(user.EncryptedIdentifier!));
     }
 
     [Fact]
