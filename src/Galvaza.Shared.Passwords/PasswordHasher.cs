@@ -1,15 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Options;
-using Microsoft.IdentityModel.Tokens;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection.Extensions;
-using System.Text.Json;
-using System.IdentityModel.Tokens.Jwt;
-using System.Security.Claims;
-using Galvaza.Shared;
 
 namespace Galvaza.Shared.Passwords;
 
